@@ -10,7 +10,7 @@ namespace StormDragon.Example
 {
 public static class World
 {
-    /// <summary>A new world: the catalog and its prefabs under an inactive root, and the default round classes.</summary>
+    /// <summary>A new world: the catalog with its prefabs under an inactive root, and the default round classes.</summary>
     public static void Build()
     {
         Engine.Reset(); IM.OD.Clear(); var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false);
@@ -20,11 +20,11 @@ public static class World
         var chamber = Child(m203, "Chamber", Vector3.zero).AddComponent<FVRFireArmChamber>(); chamber.RoundType = FireArmRoundType.a40mmGrenade; chamber.gameObject.AddComponent<Collider>();
         chamber.ProxyRound = Child(chamber, "Proxy round", Vector3.zero).transform; chamber.ProxyRound.gameObject.AddComponent<Renderer>();
         m203.gameObject.AddComponent<M203>().Chamber = chamber;
-        var mgl = Item<FVRFireArm>(prefabs, "MGLGrenadeLauncher"); mgl.AudioClipSet = Sounds("MGL", "BreachOpen", "BreachClose", "TriggerReset", "Shots_Main"); mgl.RecoilProfile = new FVRFireArmRecoilProfile { name = "MGL recoil" };
-        var saiga = Item<ClosedBoltWeapon>(prefabs, "Saiga12k"); saiga.AudioClipSet = Sounds("Saiga", "BoltSlideBackHeld", "BoltSlideForwardHeld", "HandleBack", "HandleForward", "FireSelector", "MagazineIn", "MagazineOut", "MagazineInsertRound", "MagazineEjectRound");
+        var mgl = Item<FVRFireArm>(prefabs, "MGLGrenadeLauncher"); mgl.AudioClipSet = Sounds("MGL"); mgl.RecoilProfile = new FVRFireArmRecoilProfile { name = "MGL recoil" };
+        var saiga = Item<ClosedBoltWeapon>(prefabs, "Saiga12k"); saiga.AudioClipSet = Sounds("Saiga");
         saiga.ObjectWrapper.CompatibleMagazines.AddRange(new[] { new FVRObject { ItemID = "MagazineSaiga10rnd" }, new FVRObject { ItemID = "MagazineSaiga20rnd" } });
 
-        var gun = Item<StormShotgun>(prefabs, "StormDragon"); gun.AudioClipSet = Sounds("StormDragon", "MagazineIn", "MagazineOut", "BreachOpen"); gun.gameObject.AddComponent<Collider>().radius = .1f;
+        var gun = Item<StormShotgun>(prefabs, "StormDragon"); gun.AudioClipSet = Sounds("StormDragon"); gun.gameObject.AddComponent<Collider>().radius = .1f;
         var launcher = gun.gameObject.AddComponent<StormLauncher>(); launcher.Firearm = gun;
         launcher.Mount = Child(gun, "Mount", new Vector3(0, -.05f, .1f)).AddComponent<FVRFireArmAttachmentMount>();
         launcher.Socket = Child(gun, "Socket", new Vector3(0, -.08f, .2f)).transform; var trigger = launcher.Socket.gameObject.AddComponent<Collider>(); trigger.isTrigger = true; trigger.radius = .1f;
@@ -48,14 +48,14 @@ public static class World
         return item;
     }
     static GameObject Child(Component parent, string name, Vector3 at) { var g = new GameObject(name); g.transform.SetParent(parent.transform, false); g.transform.localPosition = at; return g; }
-    static FVRFirearmAudioSet Sounds(string owner, params string[] events)
+    /// <summary>An audio set with a clip of its own for every event.</summary>
+    static FVRFirearmAudioSet Sounds(string owner)
     {
         var set = new FVRFirearmAudioSet { name = owner };
-        foreach (var e in events) typeof(FVRFirearmAudioSet).GetField(e).SetValue(set, new AudioEvent { Clips = { AudioClip.Create(owner + e, 1, 1, 22050, false) } });
+        foreach (var e in typeof(FVRFirearmAudioSet).GetFields()) if (e.FieldType == typeof(AudioEvent)) e.SetValue(set, new AudioEvent { Clips = { AudioClip.Create(owner + e.Name, 1, 1, 22050, false) } });
         return set;
     }
 
-    /// <summary>As BepInEx does: the plugin on a GameObject of its own.</summary>
     public static StormMagazineAudio LoadPlugin()
     {
         var meta = typeof(StormMagazineAudio).GetCustomAttribute<BepInPlugin>(); Debug.Log("Loading [" + meta.Name + " " + meta.Version + "]");
@@ -63,7 +63,6 @@ public static class World
         return plugin;
     }
 
-    /// <summary>As the game spawns an item: a copy of its catalog prefab.</summary>
     public static T Spawn<T>(string id, Vector3 at)
     {
         var item = Object.Instantiate(IM.OD[id].Prefab); item.transform.position = at;
@@ -79,8 +78,8 @@ public static class Program
         var gun = World.Spawn<StormShotgun>("StormDragon", Vector3.zero); var launcher = gun.GetComponent<StormLauncher>();
         var cylinder = World.Spawn<StormCylinder>("StormDragonCylinder6", new Vector3(.5f, 0, 0)); var magazine = World.Spawn<StormMagazine>("StormDragonMagazine", new Vector3(-.5f, 0, 0));
         for (var frame = 0; frame < 600 && !(launcher.Ready && cylinder.Ready); frame++) Engine.Step();
-        // The game plays these when a magazine goes in and comes out.
-        gun.LoadMag(magazine); gun.EjectMag();
+        // As the game does when the magazine goes in and comes out.
+        gun.PlayAudioEvent(FirearmAudioEventType.MagazineIn); gun.PlayAudioEvent(FirearmAudioEventType.MagazineOut);
     }
 }
 }

@@ -80,10 +80,8 @@ public class FVRPhysicalObject : FVRInteractiveObject
 
 public class FVRFireArm : FVRPhysicalObject
 {
-    public FVRFirearmAudioSet AudioClipSet; public FVRFireArmRecoilProfile RecoilProfile; public FVRFireArmMagazine Magazine;
+    public FVRFirearmAudioSet AudioClipSet; public FVRFireArmRecoilProfile RecoilProfile;
     [MethodImpl(MethodImplOptions.NoInlining)] public void PlayAudioEvent(FirearmAudioEventType eType, float pitchmod = 1f) => AudioClipSet.Play(this, eType);
-    public void LoadMag(FVRFireArmMagazine mag) { Magazine = mag; PlayAudioEvent(FirearmAudioEventType.MagazineIn); }
-    public void EjectMag() { Magazine = null; PlayAudioEvent(FirearmAudioEventType.MagazineOut); }
 }
 
 public class ClosedBoltWeapon : FVRFireArm { }
@@ -130,7 +128,6 @@ public class AttachableFirearmPhysicalObject : FVRFireArmAttachment { }
 public class FVRFireArmMagazine : FVRPhysicalObject
 {
     public FireArmRoundType RoundType; public int m_capacity, m_numRounds; public FVRMagazineLoadingPattern DefaultLoadingPattern; public FireArmRoundClass[] LoadedRounds;
-    /// <summary>Loads the slots from DefaultLoadingPattern.</summary>
     public virtual void Awake() { LoadedRounds = DefaultLoadingPattern.Classes.Take(m_capacity).ToArray(); m_numRounds = LoadedRounds.Length; }
 }
 }

@@ -134,10 +134,7 @@ public class MaterialPropertyBlock
 public class AudioClip : Object
 {
     float[] data;
-    public int samples { get; private set; }
-    public int channels { get; private set; }
-    public int frequency { get; private set; }
-    public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+    public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new AudioClip { name = name, data = new float[lengthSamples * channels] };
     public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples, Math.Min(values.Length, data.Length - offsetSamples)); return true; }
     public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples, values, 0, Math.Min(values.Length, data.Length - offsetSamples)); return true; }
 }
@@ -177,7 +174,6 @@ public struct Quaternion
     public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(a.Sys * b.Sys);
     public static Vector3 operator *(Quaternion q, Vector3 v) => new Vector3(Num.Vector3.Transform(v.Sys, q.Sys));
     public static Quaternion Inverse(Quaternion q) => new Quaternion(Num.Quaternion.Inverse(q.Sys));
-    /// <summary>Turns z degrees about z, then x about x, then y about y, as Unity does.</summary>
     public static Quaternion Euler(float x, float y, float z) => new Quaternion(Num.Quaternion.CreateFromYawPitchRoll(y * Mathf.Deg2Rad, x * Mathf.Deg2Rad, z * Mathf.Deg2Rad));
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
@@ -229,7 +225,6 @@ public static class Engine
     static readonly List<Routine> routines = new List<Routine>();
     static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
-    /// <summary>Forgets every object, coroutine and ignored collision, and sets the clock back to zero.</summary>
     public static void Reset() { objects.Clear(); routines.Clear(); Physics.ignored.Clear(); Time.time = 0; }
 
     public static void Step(int frames = 1, float delta = 1f / 60)
@@ -251,7 +246,6 @@ public static class Engine
     }
     static IEnumerable<MonoBehaviour> Live(Component[] all) => all.OfType<MonoBehaviour>().Where(m => m && m.enabled && m.gameObject.activeInHierarchy);
 
-    /// <summary>Awake, once, on each component of an active object and its active children.</summary>
     internal static void Wake(GameObject g)
     {
         if (!g.activeInHierarchy) return;

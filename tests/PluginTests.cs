@@ -6,6 +6,7 @@ using HarmonyLib;
 using StormDragon.Example;
 using UnityEngine;
 using Xunit;
+using static FistVR.FirearmAudioEventType;
 
 namespace StormDragon.Tests
 {
@@ -40,7 +41,7 @@ public class PluginTests : WorldTest
     public void StormDragonMagazineEventsPlayThePluginsClipsOnItsOwnCopy()
     {
         World.LoadPlugin(); var gun = World.Spawn<StormShotgun>("StormDragon", Vector3.zero); var shared = gun.AudioClipSet;
-        gun.LoadMag(null); gun.EjectMag(); gun.PlayAudioEvent(FirearmAudioEventType.BreachOpen); World.Spawn<ClosedBoltWeapon>("Saiga12k", Vector3.zero).LoadMag(null);
+        gun.PlayAudioEvent(MagazineIn); gun.PlayAudioEvent(MagazineOut); gun.PlayAudioEvent(BreachOpen); World.Spawn<ClosedBoltWeapon>("Saiga12k", Vector3.zero).PlayAudioEvent(MagazineIn);
         Assert.Equal("StormDragon(Clone) plays MagazineIn: StormClientMagazineIn\nStormDragon(Clone) plays MagazineOut: StormClientMagazineOut\nStormDragon(Clone) plays BreachOpen: StormDragonBreachOpen\nSaiga12k(Clone) plays MagazineIn: SaigaMagazineIn\n", Log.ToString().Substring(Log.ToString().IndexOf("StormDragon(")));
         Assert.NotSame(shared, gun.AudioClipSet); Assert.Equal("StormDragonMagazineIn", shared.MagazineIn.Clips[0].name);
     }
@@ -56,7 +57,7 @@ public class PluginTests : WorldTest
     [Fact]
     public void OddChunkIsSkippedWithItsPadByteAndSamplesScaleBy32768() => WithWav("StormClientMagazineIn.wav", Wav(1, -32768, 16384, 0), () =>
     {
-        World.LoadPlugin(); var gun = World.Spawn<StormShotgun>("StormDragon", Vector3.zero); gun.LoadMag(null);
+        World.LoadPlugin(); var gun = World.Spawn<StormShotgun>("StormDragon", Vector3.zero); gun.PlayAudioEvent(MagazineIn);
         var data = new float[3]; gun.AudioClipSet.MagazineIn.Clips[0].GetData(data, 0);
         Assert.Equal(new[] { -1f, .5f, 0f }, data);
     });
@@ -65,7 +66,7 @@ public class PluginTests : WorldTest
     public void ReplacedAudioSetIsCopiedAfreshAndTheCopyDiesWithTheFirearm()
     {
         World.LoadPlugin(); var gun = World.Spawn<StormShotgun>("StormDragon", Vector3.zero); var replacement = IM.OD["Saiga12k"].Prefab.GetComponent<FVRFireArm>().AudioClipSet;
-        gun.LoadMag(null); var stale = gun.AudioClipSet; gun.AudioClipSet = replacement; gun.LoadMag(null); var copy = gun.AudioClipSet;
+        gun.PlayAudioEvent(MagazineIn); var stale = gun.AudioClipSet; gun.AudioClipSet = replacement; gun.PlayAudioEvent(MagazineIn); var copy = gun.AudioClipSet;
         Assert.True(stale == null); Assert.NotSame(replacement, copy); Assert.Equal("SaigaMagazineIn", replacement.MagazineIn.Clips[0].name); Assert.Equal("StormClientMagazineIn", copy.MagazineIn.Clips[0].name);
         UnityEngine.Object.Destroy(gun.gameObject);
         Assert.True(copy == null);
