@@ -49,7 +49,7 @@ public class PartsTests : WorldTest
         Spawn(); var saved = State(2, 3, 1); Cylinder.ConfigureFromFlagDic(new Dictionary<string, string> { ["StormSix"] = saved }); Assert.Equal(saved, Cylinder.GetFlagDic()["StormSix"]);
         Engine.Step(2); Assert.False(Cylinder.Chambers[3].IsFull); Assert.True(Cylinder.Chambers[1].IsSpent); Assert.Equal(120f, Cylinder.Angle); Assert.Equal(saved, Cylinder.GetFlagDic()["StormSix"]);
         var restored = World.Spawn<StormCylinder>("StormDragonCylinder6", Vector3.zero); Engine.Step(2); restored.ConfigureFromFlagDic(Cylinder.GetFlagDic());
-        Assert.Equal(saved, restored.GetFlagDic()["StormSix"]); Assert.False(restored.Chambers[3].IsFull); Assert.True(restored.Chambers[1].IsSpent);
+        Assert.Equal(saved, restored.GetFlagDic()["StormSix"]); Assert.Equal(120f, restored.Angle); Assert.False(restored.Chambers[3].IsFull); Assert.True(restored.Chambers[1].IsSpent);
     }
 
     [Theory]
