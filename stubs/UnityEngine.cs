@@ -227,11 +227,12 @@ public static class Engine
 
     public static void Reset() { objects.Clear(); routines.Clear(); Physics.ignored.Clear(); Time.time = 0; }
 
-    public static void Step(int frames = 1, float delta = 1f / 60)
+    /// <summary>Steps frames of 1/60 s each.</summary>
+    public static void Step(int frames = 1)
     {
         for (var frame = 0; frame < frames; frame++)
         {
-            Time.deltaTime = delta; Time.time += delta;
+            Time.deltaTime = 1f / 60; Time.time += Time.deltaTime;
             var waiting = routines.ToArray();
             var all = objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components).ToArray();
             foreach (var m in Live(all)) if (!m.started) { m.started = true; Run(m, Send(m, "Start") as IEnumerator); }
@@ -257,8 +258,10 @@ public static class Engine
     internal static object Send(object target, string message, params object[] args)
     {
         if (!messages.TryGetValue((target.GetType(), message), out var method))
+        {
             for (var t = target.GetType(); method == null && t != null; t = t.BaseType) method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args.Select(a => a.GetType()).ToArray(), null);
-        messages[(target.GetType(), message)] = method;
+            messages[(target.GetType(), message)] = method;
+        }
         return method?.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
     }
 
