@@ -34,7 +34,7 @@ public class PluginTests : WorldTest
     public void PluginLoadPatchesPlayAudioEvent()
     {
         World.LoadPlugin();
-        Assert.Equal("localtest.stormdragon.magazineaudio", Assert.Single(Harmony.GetPatchInfo(Play).Prefixes).owner);
+        Assert.Equal(PluginGuid, Assert.Single(Harmony.GetPatchInfo(Play).Prefixes).owner);
     }
 
     [Fact]
@@ -51,7 +51,7 @@ public class PluginTests : WorldTest
     {
         WithWav("StormClientMagazineOut.wav", Wav(2, 0, 0), () => Assert.Throws<IOException>(() => World.LoadPlugin()));
         WithWav("StormClientMagazineIn.wav", null, () => Assert.Throws<FileNotFoundException>(() => World.LoadPlugin()));
-        Assert.False(Harmony.HasAnyPatches("localtest.stormdragon.magazineaudio"));
+        Assert.False(Harmony.HasAnyPatches(PluginGuid));
     }
 
     [Fact]

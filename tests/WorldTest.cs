@@ -14,12 +14,13 @@ namespace StormDragon.Tests
 /// <summary>Each test starts in a new example world with the log captured, and unpatches the plugin at its end.</summary>
 public abstract class WorldTest : IDisposable
 {
+    protected const string PluginGuid = "localtest.stormdragon.magazineaudio";
     protected readonly StringWriter Log = new StringWriter();
     protected StormShotgun Gun; protected StormLauncher Launcher; protected StormCylinder Cylinder; protected FVRViveHand Hand;
     protected StormLauncherGrip Grip => Gun.GetComponentsInChildren<StormLauncherGrip>()[0];
 
     protected WorldTest() { Console.SetOut(Log); StormResources.M203Prefab = null; StormResources.GrenadeAudio = null; StormResources.GrenadeRecoil = null; World.Build(); }
-    public void Dispose() => new Harmony("localtest.stormdragon.magazineaudio").UnpatchAll("localtest.stormdragon.magazineaudio");
+    public void Dispose() => new Harmony(PluginGuid).UnpatchAll(PluginGuid);
 
     protected static void Seconds(float s) => Engine.Step((int)Math.Ceiling(s * 60));
     protected void Spawn()
