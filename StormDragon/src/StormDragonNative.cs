@@ -37,29 +37,29 @@ namespace StormDragon
             // Skips loading once the prefab and audio are set; the recoil profile is not checked.
             if (M203Prefab && GrenadeAudio) yield break;
             FVRObject launcherEntry = null;
-            FVRObject roundEntry = null;
+            FVRObject mglEntry = null;
             // Polls the object catalog once per frame for up to 600 frames, because it may not be
             // filled yet.
             for (var attempt = 0; attempt < 600; attempt++)
             {
-                if (IM.OD != null && IM.OD.TryGetValue("M203Picatinny", out launcherEntry) && IM.OD.TryGetValue("MGLGrenadeLauncher", out roundEntry)) break;
+                if (IM.OD != null && IM.OD.TryGetValue("M203Picatinny", out launcherEntry) && IM.OD.TryGetValue("MGLGrenadeLauncher", out mglEntry)) break;
                 yield return null;
             }
-            if (launcherEntry == null || roundEntry == null)
+            if (launcherEntry == null || mglEntry == null)
             {
                 Debug.LogError("STORM_NATIVE_GRENADE_RESOURCES_MISSING");
                 yield break;
             }
             var launcherTask = launcherEntry.GetGameObjectAsync();
             yield return launcherTask;
-            var roundTask = roundEntry.GetGameObjectAsync();
-            yield return roundTask;
+            var mglTask = mglEntry.GetGameObjectAsync();
+            yield return mglTask;
             // On a failed load nothing is assigned, so a later Load call starts over.
-            if (launcherTask.Result == null || roundTask.Result == null) yield break;
+            if (launcherTask.Result == null || mglTask.Result == null) yield break;
             M203Prefab = launcherTask.Result;
-            var round = roundTask.Result.GetComponent<FVRFireArm>();
-            GrenadeAudio = round.AudioClipSet;
-            GrenadeRecoil = round.RecoilProfile;
+            var mgl = mglTask.Result.GetComponent<FVRFireArm>();
+            GrenadeAudio = mgl.AudioClipSet;
+            GrenadeRecoil = mgl.RecoilProfile;
         }
     }
 

@@ -217,7 +217,7 @@ public class StormLauncher : MonoBehaviour
         // The shot counts only if the backend marked the chamber spent. Otherwise the index stays
         // put and the round remains live.
         Backend.Fire(true); if(!ch.IsSpent) return false;
-        lastFire=Time.time; bool single=Cylinder.CommitShot(); if(single)Backend.PlayAudioEvent(FirearmAudioEventType.TriggerReset,1f); return single;
+        lastFire=Time.time; bool committed=Cylinder.CommitShot(); if(committed)Backend.PlayAudioEvent(FirearmAudioEventType.TriggerReset,1f); return committed;
     }
     void OnDestroy()
     {
@@ -263,8 +263,8 @@ public class StormMagazine : FVRFireArmMagazine
     {
         // Fills every slot with the default round class for this RoundType.
         FireArmRoundClass[] classes = new FireArmRoundClass[m_capacity];
-        FireArmRoundClass slug = AM.GetDefaultRoundClass(RoundType);
-        for(int i=0;i<classes.Length;i++)classes[i]=slug;
+        FireArmRoundClass defaultClass = AM.GetDefaultRoundClass(RoundType);
+        for(int i=0;i<classes.Length;i++)classes[i]=defaultClass;
         DefaultLoadingPattern = new FVRMagazineLoadingPattern { Classes=classes };
         base.Awake();
     }
